@@ -281,7 +281,7 @@ namespace AlreNex.FlowArrows.Model
                     int nearest = FindNearestNode(graph, graph.Groups[value2], position);
                     // The 0.01 check stops a connection from snapping to an unrelated port on the
                     // same part.
-                    if (nearest >= 0 && (graph.Nodes[nearest].Position - position).Magnitude() < 0.01) {
+                    if (nearest >= 0 && (graph.Nodes[nearest].Position - position).Magnitude < 0.01) {
                         return nearest;
                     }
                 }
@@ -384,7 +384,7 @@ namespace AlreNex.FlowArrows.Model
             int result = -1;
             double best = double.MaxValue;
             foreach (int item in group.Members) {
-                double distance = (graph.Nodes[item].Position - point).Magnitude();
+                double distance = (graph.Nodes[item].Position - point).Magnitude;
                 if (distance < best) {
                     best = distance;
                     result = item;
@@ -434,7 +434,7 @@ namespace AlreNex.FlowArrows.Model
                 if (item2.Enabled && item2.Members.Count >= 2) {
                     Vector3 first = network.Totals.Nodes[item2.Members[0]].Position;
                     Vector3 second = network.Totals.Nodes[item2.Members[1]].Position;
-                    double span = Math.Max((second - first).Magnitude(), 20);
+                    double span = Math.Max((second - first).Magnitude, 20);
                     double distance = DistanceToSegment(point, new Point3d(first.X, first.Y, first.Z), new Point3d(second.X, second.Y, second.Z));
                     // Best is carried over from the pipe pass, which returned if it matched, so
                     // here it starts from MaxValue.

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Navigation;
+using AlreNex.FlowArrows.Model;
 
 namespace AlreNex.FlowArrows.Windows
 {
@@ -10,6 +11,7 @@ namespace AlreNex.FlowArrows.Windows
         public AboutWindow()
         {
             InitializeComponent();
+            WindowIconLoader.SetIcon(this);
         }
 
         private void WebsiteLink_RequestNavigate(object sender, RequestNavigateEventArgs e)

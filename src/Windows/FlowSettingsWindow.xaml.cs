@@ -26,6 +26,7 @@ namespace AlreNex.FlowArrows.Windows
         public FlowSettingsWindow()
         {
             InitializeComponent();
+            WindowIconLoader.SetIcon(this);
             _settings = MarkerSettings.Load();
             PopulateControls();
             RenderPreview();
