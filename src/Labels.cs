@@ -12,9 +12,9 @@ namespace AlreNex.FlowArrows
         internal static string B() => nameof(B);
         internal static string b() => nameof(b);
         internal static string C() => nameof(C);
-        internal static string c() => nameof(c);
+        internal static string c() => "cc";
         internal static string D() => nameof(D);
-        internal static string d() => nameof(d);
+        internal static string d() => "dd";
         internal static string E() => nameof(E);
         internal static string e() => b() + "=";
         internal static string F() => C() + "=";
