@@ -33,8 +33,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double DistanceTo(Point3d point) => (this - point).Length;
 
-        public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(X, Y, Z, 1, (x, y, z) => new Point3d(x, y, z));
-
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
     }
@@ -78,7 +76,7 @@ namespace Autodesk.AutoCAD.Geometry
             return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - angle : angle;
         }
 
-        public Vector3d TransformBy(Matrix3d matrix) => matrix.Apply(X, Y, Z, 0, (x, y, z) => new Vector3d(x, y, z));
+        public Vector3d TransformBy(Matrix3d matrix) => matrix.Apply(X, Y, Z);
 
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -101,18 +99,12 @@ namespace Autodesk.AutoCAD.Geometry
 
     public readonly struct CoordinateSystem3d
     {
-        internal CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
+        internal CoordinateSystem3d(Vector3d xAxis)
         {
-            Origin = origin;
             Xaxis = xAxis;
-            Yaxis = yAxis;
-            Zaxis = zAxis;
         }
 
-        public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
-        public Vector3d Zaxis { get; }
     }
 
     /// <summary>A 4 by 4 transform acting on column vectors.</summary>
@@ -129,18 +121,13 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Matrix3d Identity => new Matrix3d();
 
-        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(
-            Point3d.Origin.TransformBy(this), Vector3d.XAxis.TransformBy(this), Vector3d.YAxis.TransformBy(this), Vector3d.ZAxis.TransformBy(this));
+        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Vector3d.XAxis.TransformBy(this));
 
-        internal T Apply<T>(double x, double y, double z, double w, Func<double, double, double, T> make)
-        {
-            double[] input = { x, y, z, w };
-            double[] output = new double[3];
-            for (int row = 0; row < 3; row++)
-                for (int k = 0; k < 4; k++)
-                    output[row] += this[row, k] * input[k];
-            return make(output[0], output[1], output[2]);
-        }
+        /// <summary>Transforms a vector: the displacement column does not act on it.</summary>
+        internal Vector3d Apply(double x, double y, double z) => new Vector3d(
+            this[0, 0] * x + this[0, 1] * y + this[0, 2] * z,
+            this[1, 0] * x + this[1, 1] * y + this[1, 2] * z,
+            this[2, 0] * x + this[2, 1] * y + this[2, 2] * z);
 
         private static Matrix3d FromAxes(Vector3d x, Vector3d y, Vector3d z, Vector3d origin) => new Matrix3d(new[]
         {
