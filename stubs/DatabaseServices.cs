@@ -74,8 +74,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle { get; }
         public bool IsNull => Database == null;
         public bool IsValid => !IsNull && Database.Objects.ContainsKey(Handle.Value);
-        public bool IsErased => IsValid && Database.Objects[Handle.Value].IsErased;
-        public RXClass ObjectClass => RXObject.GetClass(Database.Objects[Handle.Value].GetType());
+        public bool IsErased => IsValid && Database.Get(this).IsErased;
+        public RXClass ObjectClass => RXObject.GetClass(Database.Get(this).GetType());
 
         public bool Equals(ObjectId other) => Database == other.Database && Handle.Value == other.Handle.Value;
         public override bool Equals(object? obj) => obj is ObjectId other && Equals(other);
@@ -186,7 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Layer
         {
-            get => LayerId.IsValid ? ((LayerTableRecord)Database.Objects[LayerId.Handle.Value]).Name : layer ?? "0";
+            get => LayerId.IsValid ? ((LayerTableRecord)Database.Get(LayerId)).Name : layer ?? "0";
             set
             {
                 layer = value;
@@ -205,7 +205,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (LayerId.IsNull)
             {
-                LayerTable layers = (LayerTable)database.Objects[database.LayerTableId.Handle.Value];
+                LayerTable layers = (LayerTable)database.Get(database.LayerTableId);
                 LayerId = layer != null && layers.Has(layer) ? layers[layer] : database.Clayer;
             }
         }
@@ -270,7 +270,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<ObjectId> records = new List<ObjectId>();
 
         private SymbolTableRecord? Find(string name) => records
-            .Select(id => (SymbolTableRecord)Database.Objects[id.Handle.Value])
+            .Select(id => (SymbolTableRecord)Database.Get(id))
             .FirstOrDefault(record => !record.IsErased && string.Equals(record.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public bool Has(string name) => Find(name) != null;
@@ -314,8 +314,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = Add(new BlockTable());
             LayerTableId = Add(new LayerTable());
             RegAppTableId = Add(new RegAppTable());
-            ((BlockTable)Objects[BlockTableId.Handle.Value]).Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-            Clayer = ((LayerTable)Objects[LayerTableId.Handle.Value]).Add(new LayerTableRecord { Name = "0" });
+            ((BlockTable)Get(BlockTableId)).Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
+            Clayer = ((LayerTable)Get(LayerTableId)).Add(new LayerTableRecord { Name = "0" });
         }
 
         public ObjectId BlockTableId { get; }
@@ -324,6 +324,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         public UnitsValue Insunits { get; set; }
         public TransactionManager TransactionManager => new TransactionManager(this);
+
+        internal DBObject Get(ObjectId id) => Objects[id.Handle.Value];
 
         internal ObjectId Add(DBObject item)
         {
@@ -363,7 +365,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (id.Database != database || !id.IsValid)
                 throw new ArgumentException("Invalid object id.");
-            return database.Objects[id.Handle.Value];
+            return database.Get(id);
         }
 
         public void AddNewlyCreatedDBObject(DBObject item, bool add)
@@ -382,7 +384,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database database)
-            => ((BlockTable)database.Objects[database.BlockTableId.Handle.Value])[BlockTableRecord.ModelSpace];
+            => ((BlockTable)database.Get(database.BlockTableId))[BlockTableRecord.ModelSpace];
     }
 
     public sealed class BlockReference : Entity

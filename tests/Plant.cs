@@ -74,7 +74,7 @@ namespace AlreNex.FlowArrows.Tests
         }
 
         public List<T> All<T>(ObjectId tableId) where T : DBObject
-            => Get<DBObject>(tableId) is IEnumerable<ObjectId> ids ? ids.Select(Get<T>).Where(o => !o.IsErased).ToList() : new List<T>();
+            => ((IEnumerable<ObjectId>)Get<DBObject>(tableId)).Select(Get<T>).Where(o => !o.IsErased).ToList();
 
         public List<BlockReference> Markers()
             => All<Entity>(SymbolUtilityServices.GetBlockModelSpaceId(Database)).OfType<BlockReference>().ToList();
