@@ -70,7 +70,10 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public virtual PortCollection GetPorts(PortType type) => Ports;
     }
 
-    /// <summary>A straight pipe whose ports S1 and S2 sit at its ends, each facing out of the pipe.</summary>
+    /// <summary>
+    /// A straight pipe whose ports S1 and S2 sit at its ends, each facing out of the pipe; after them come
+    /// the ports the host gave it, where branches leave it part-way along.
+    /// </summary>
     public sealed class Pipe : Part
     {
         public Point3d StartPoint { get; set; }
@@ -81,7 +84,10 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public override PortCollection GetPorts(PortType type)
         {
             Vector3d along = (EndPoint - StartPoint).GetNormal();
-            return new PortCollection { new Port("S1", StartPoint, -along), new Port("S2", EndPoint, along) };
+            PortCollection ports = new PortCollection { new Port("S1", StartPoint, -along), new Port("S2", EndPoint, along) };
+            foreach (Port port in Ports)
+                ports.Add(port);
+            return ports;
         }
     }
 

@@ -1,7 +1,11 @@
+using System;
+using System.Linq;
 using AlreNex.FlowArrows.Commands;
 using AlreNex.FlowArrows.Model;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.ProcessPower.PnP3dObjects;
 using Xunit;
+using static AlreNex.FlowArrows.Tests.Plant;
 
 namespace AlreNex.FlowArrows.Tests
 {
@@ -34,6 +38,21 @@ namespace AlreNex.FlowArrows.Tests
             Assert.Equal(first, FlowArrowBuilder.EnsureFlowArrowBlock(plant.Database, transaction, new MarkerSettings()));
             settings.ArrowBlue = 0;
             Assert.NotEqual(first, FlowArrowBuilder.EnsureFlowArrowBlock(plant.Database, transaction, settings));
+        }
+
+        [Fact]
+        public void MarkersRunningFromTheEndPointMoveOffABranchPartWayAlong()
+        {
+            var plant = new Plant();
+            plant.Add(new Pipe { StartPoint = P(0, 0), EndPoint = P(6000, 0), OuterDiameter = 100 }, ("B1", P(1500, 0), Y));
+            plant.Arrow(P(3000, 0), -X);
+
+            new FlowCommands().RunFlowArrows();
+
+            var along = plant.Markers().Select(m => m.Position.X).OrderBy(x => x).ToList();
+            Assert.Equal(2, along.Count);
+            Assert.True(Math.Abs(along[0] - 1500) > 1);
+            Assert.Equal(4500, along[1], 6);
         }
 
         [Fact]
