@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's .NET API (Autodesk.AutoCAD.DatabaseServices): a drawing database that
 // holds its objects by handle, with the tables, entities and transactions that the plug-in calls.
-// AutoCAD can't run here; its solid modeller is not rebuilt, so solids, polylines and regions only
-// keep what they are given.
+// AutoCAD can't run here; its solid modeller is not rebuilt, so solids, polylines and regions hold
+// no geometry.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -409,13 +409,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Polyline : Entity
     {
-        private readonly List<Point2d> vertices = new List<Point2d>();
-
         public bool Closed { get; set; }
         public double Elevation { get; set; }
 
         public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth)
-            => vertices.Insert(index, point);
+        {
+        }
     }
 
     public sealed class Region : Entity
@@ -435,15 +434,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Solid3d : Entity
     {
-        private readonly List<object> given = new List<object>();
-
         public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius)
-            => given.Add(new[] { height, xRadius, yRadius, topXRadius });
+        {
+        }
 
-        public void Extrude(Region region, double height, double taperAngle) => given.Add(region);
+        public void Extrude(Region region, double height, double taperAngle)
+        {
+        }
 
-        public void BooleanOperation(BooleanOperationType operation, Solid3d solid) => given.Add(solid);
-
-        public override void TransformBy(Matrix3d transform) => given.Add(transform);
+        public void BooleanOperation(BooleanOperationType operation, Solid3d solid)
+        {
+        }
     }
 }
