@@ -57,7 +57,7 @@ namespace AlreNex.FlowArrows.Tests
             plant.Pipe(P(110, 0), P(120, 0));
             PipelineNetwork network = plant.Graph();
             Assert.Equal(1, network.SkippedCount);
-            Assert.Empty(plant.Graph(new MarkerSettings { ShowLabels = false }).Totals.Nodes.Where(n => n.Neighbors.Count > 0));
+            Assert.Equal(1, plant.Graph(new MarkerSettings { ShowLabels = false }).SkippedCount);
         }
 
         [Fact]

@@ -191,20 +191,18 @@ namespace AlreNex.FlowArrows.Model
             }
             // Group directions are aligned before nearby roots are merged and arrows are applied.
             graph.AlignGroupDirections(false);
-            if (settings.ShowLabels) {
-                double tolerance = 0.5;
-                if (network.Segments.Count > 0) {
-                    double total = 0;
-                    foreach (PipeSegment item6 in network.Segments) {
-                        total += item6.Length;
-                    }
-                    // The tolerance is 2% of the mean segment radius, with a floor of 0.0001. For
-                    // example, radii of 50 and 30 give a mean of 40 and a tolerance of 0.8. With
-                    // no segments it stays at 0.5.
-                    tolerance = Math.Max(0.0001, total / network.Segments.Count * 0.02);
+            double tolerance = 0.5;
+            if (network.Segments.Count > 0) {
+                double total = 0;
+                foreach (PipeSegment item6 in network.Segments) {
+                    total += item6.Length;
                 }
-                network.SkippedCount = graph.ConnectNearbyRoots(tolerance);
+                // The tolerance is 2% of the mean segment radius, with a floor of 0.0001. For
+                // example, radii of 50 and 30 give a mean of 40 and a tolerance of 0.8. With
+                // no segments it stays at 0.5.
+                tolerance = Math.Max(0.0001, total / network.Segments.Count * 0.02);
             }
+            network.SkippedCount = graph.ConnectNearbyRoots(tolerance);
             // Set to the number of arrows found, whether or not they are placed.
             network.LastBranchId = arrowIds.Count;
             foreach (ObjectId item7 in arrowIds) {
