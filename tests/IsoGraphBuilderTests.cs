@@ -13,7 +13,7 @@ namespace AlreNex.FlowArrows.Tests
         {
             var plant = new Plant();
             plant.Add(new Part(), ("N1", P(0, 0), X), ("N1", P(0, 0), X), ("", P(5, 0), Y), ("", P(5, 0), Y), ("", P(5, 0), X));
-            Assert.Equal(3, plant.Graph().Totals.Nodes.Count);
+            Assert.Equal(3, plant.Graph().Graph.Nodes.Count);
         }
 
         [Fact]
@@ -29,7 +29,7 @@ namespace AlreNex.FlowArrows.Tests
             connections.Add(new Connection(byPosition.ObjectId, PortOf(byPosition, "S1"), valve.ObjectId, new Port("", P(10.005, 0), X)));
             connections.Add(new Connection(tooFar.ObjectId, PortOf(tooFar, "S1"), valve.ObjectId, new Port("N9", P(10.02, 0), X)));
 
-            Assert.Equal(2, plant.Graph().NodeCount);
+            Assert.Equal(2, plant.Graph().LinkCount);
         }
 
         [Fact]
@@ -44,7 +44,7 @@ namespace AlreNex.FlowArrows.Tests
             plant.Add(new Connector { PartSizeProperties = new PartSizeProperties { Type = Labels.p() } }, ("S1", P(0, 30), X));
             plant.Add(new Part { PartSizeProperties = new PartSizeProperties { Type = "Tee" } }, ("S1", P(0, 40), X));
 
-            Assert.Equal(new[] { false, false, false, true, true }, plant.Graph().Totals.Groups.Select(g => g.Enabled));
+            Assert.Equal(new[] { false, false, false, true, true }, plant.Graph().Graph.Groups.Select(g => g.Enabled));
         }
 
         [Fact]
@@ -56,8 +56,8 @@ namespace AlreNex.FlowArrows.Tests
             plant.Pipe(P(100, 0), P(110, 0));
             plant.Pipe(P(110, 0), P(120, 0));
             PipelineNetwork network = plant.Graph();
-            Assert.Equal(1, network.SkippedCount);
-            Assert.Equal(1, plant.Graph(new MarkerSettings { ShowLabels = false }).SkippedCount);
+            Assert.Equal(1, network.NearbyLinkCount);
+            Assert.Equal(1, plant.Graph(new MarkerSettings { ShowLabels = false }).NearbyLinkCount);
         }
 
         [Fact]
@@ -74,11 +74,11 @@ namespace AlreNex.FlowArrows.Tests
 
             PipelineNetwork network = plant.Graph();
 
-            Assert.Empty(network.EntityIds);
-            FlowSide[] Roles(int group) => network.Totals.Groups[group].Members.Select(m => network.Totals.Nodes[m].Arrow).ToArray();
-            Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.SegmentIndexByEntity[connected.ObjectId]));
-            Assert.Equal(new[] { FlowSide.Outlet, FlowSide.Inlet }, Roles(network.SegmentIndexByEntity[near.ObjectId]));
-            Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.SegmentIndexByEntity[fitting.ObjectId]));
+            Assert.Empty(network.UnassignedArrowIds);
+            FlowSide[] Roles(int group) => network.Graph.Groups[group].Members.Select(m => network.Graph.Nodes[m].Arrow).ToArray();
+            Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.GroupIndexByEntity[connected.ObjectId]));
+            Assert.Equal(new[] { FlowSide.Outlet, FlowSide.Inlet }, Roles(network.GroupIndexByEntity[near.ObjectId]));
+            Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.GroupIndexByEntity[fitting.ObjectId]));
         }
     }
 }

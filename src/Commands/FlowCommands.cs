@@ -45,9 +45,9 @@ public class FlowCommands
                 using var transaction2 = database.TransactionManager.StartTransaction();
                 var buffer = Analyze(database, transaction2, rules);
                 var closure = buffer.Plan;
-                // A zero LastBranchId means nothing was found to analyse; the erase above has
+                // A zero ArrowCount means nothing was found to analyse; the erase above has
                 // already been committed.
-                if (closure.LastBranchId == 0)
+                if (closure.ArrowCount == 0)
                 {
                     transaction2.Commit();
                     editor.WriteMessage(Labels.y());
@@ -68,7 +68,7 @@ public class FlowCommands
                     var edge = item.Key;
                     var closure1 = item.Value;
                     double lineLength = edge.StartPoint.DistanceTo(edge.EndPoint);
-                    double scale0 = SpacingMath.ScaleByFactor(edge.Length, rules.ScaleFactor);
+                    double scale0 = SpacingMath.ScaleByFactor(edge.Radius, rules.ScaleFactor);
 
                     // The arrows run from StartPoint when the flow points toward EndPoint, and
                     // from EndPoint otherwise.
@@ -99,7 +99,7 @@ public class FlowCommands
                         // Each position is a distance along the unit flow vector from the chosen
                         // start point.
                         var position = startPoint + closureVector * item2;
-                        var insertedBlock = FlowArrowBuilder.CreateArrowReference(blockId, layerId, position, closureVector, edge.Length, edge.EntityId.Handle);
+                        var insertedBlock = FlowArrowBuilder.CreateArrowReference(blockId, layerId, position, closureVector, edge.Radius, edge.EntityId.Handle);
                         model.AppendEntity(insertedBlock);
                         transaction2.AddNewlyCreatedDBObject(insertedBlock, add: true);
                         FlowArrowBuilder.AttachXData(insertedBlock, edge.EntityId.Handle);
@@ -116,9 +116,9 @@ public class FlowCommands
                 }
 
                 transaction2.Commit();
-                editor.WriteMessage(Labels.Z(), closure.LastBranchId, closure.EntityIds.Count);
+                editor.WriteMessage(Labels.Z(), closure.ArrowCount, closure.UnassignedArrowIds.Count);
                 editor.WriteMessage(Labels.z(), closure.Segments.Count, buffer.Arrows.Count, buffer.Unmatched.Count);
-                editor.WriteMessage(Labels.aA(), closure.NodeCount, closure.SkippedCount, closure.Totals.ConflictCount);
+                editor.WriteMessage(Labels.aA(), closure.LinkCount, closure.NearbyLinkCount, closure.Graph.ConflictCount);
                 editor.WriteMessage(Labels.aa(), brightness, number, scale, rules.LayerName);
 
                 foreach (string item3 in closure.Warnings)
@@ -126,12 +126,12 @@ public class FlowCommands
                     editor.WriteMessage(Labels.aB() + item3);
                 }
 
-                if (buffer.Unmatched.Count > 0 || closure.EntityIds.Count > 0)
+                if (buffer.Unmatched.Count > 0 || closure.UnassignedArrowIds.Count > 0)
                 {
                     editor.WriteMessage(Labels.ab());
                 }
 
-                if (closure.Totals.ConflictCount > 0)
+                if (closure.Graph.ConflictCount > 0)
                 {
                     editor.WriteMessage(Labels.aC());
                 }
@@ -156,7 +156,7 @@ public class FlowCommands
         {
             // A segment gets an arrow only when its end roles give a single direction; otherwise
             // it goes into the unmatched list.
-            var closure = buffer.Plan.Totals.GetSeparationVector(edge.StartNode, edge.EndNode);
+            var closure = buffer.Plan.Graph.GetSeparationVector(edge.StartNode, edge.EndNode);
             if (closure.HasValue)
             {
                 var direction = edge.EndPoint - edge.StartPoint;
@@ -227,11 +227,11 @@ public class FlowCommands
                 }
             }
 
-            // Unmatched segments and the graph's own EntityIds are selected together for the user
+            // Unmatched segments and arrows that found no group are selected together for the user
             // to inspect.
             var list = new List<ObjectId>(closure.Unmatched);
-            list.AddRange(closure.Plan.EntityIds);
-            editor.WriteMessage(Labels.aD(), closure.Plan.LastBranchId, closure.Arrows.Count, closure.Unmatched.Count, closure.Plan.EntityIds.Count, closure.Plan.Totals.ConflictCount);
+            list.AddRange(closure.Plan.UnassignedArrowIds);
+            editor.WriteMessage(Labels.aD(), closure.Plan.ArrowCount, closure.Arrows.Count, closure.Unmatched.Count, closure.Plan.UnassignedArrowIds.Count, closure.Plan.Graph.ConflictCount);
             if (list.Count == 0)
             {
                 editor.WriteMessage(Labels.ad());

@@ -30,7 +30,7 @@ namespace AlreNex.FlowArrows.Model
         public static PipelineNetwork BuildGraph(Database database, Transaction transaction, MarkerSettings settings)
         {
             PipelineNetwork network = new PipelineNetwork();
-            FlowGraph graph = network.Totals;
+            FlowGraph graph = network.Graph;
             // Maps a port key to its node index so that connections can find their nodes by name
             // before falling back to position.
             Dictionary<string, int> portNodes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -64,7 +64,7 @@ namespace AlreNex.FlowArrows.Model
                     FlowGroup group = graph.AddGroup(name, item, flag);
                     // Every part that gets a group is registered here, even one with no ports, so
                     // that connection and arrow lookups can resolve it.
-                    network.SegmentIndexByEntity[item] = group.Index;
+                    network.GroupIndexByEntity[item] = group.Index;
                     PortCollection portCollection = null;
                     try {
                         portCollection = part.GetPorts(PortType.All);
@@ -101,7 +101,7 @@ namespace AlreNex.FlowArrows.Model
                     }
                     PipeSegment segment = new PipeSegment();
                     segment.EntityId = item;
-                    segment.Order = group.Index;
+                    segment.GroupIndex = group.Index;
                     try {
                         segment.StartPoint = pipe.StartPoint;
                         segment.EndPoint = pipe.EndPoint;
@@ -114,10 +114,10 @@ namespace AlreNex.FlowArrows.Model
                             catch {
                             }
                         }
-                        // Length holds a radius: half the larger of the outer and insulation
+                        // The radius is half the larger of the outer and insulation
                         // diameters. For example, an outer diameter of 100 and insulation of 160
                         // give 80.
-                        segment.Length = Math.Max(outerDiameter, insulationDiameter) / 2;
+                        segment.Radius = Math.Max(outerDiameter, insulationDiameter) / 2;
                     }
                     catch {
                         // A pipe whose geometry cannot be read keeps its group and nodes but gets
@@ -128,7 +128,7 @@ namespace AlreNex.FlowArrows.Model
                     segment.EndNode = FindNearestNode(graph, group, ToVector(segment.EndPoint));
                     // A segment is kept only when its ends snap to two different nodes and its
                     // radius is positive.
-                    if (segment.StartNode >= 0 && segment.EndNode >= 0 && segment.StartNode != segment.EndNode && segment.Length > 0) {
+                    if (segment.StartNode >= 0 && segment.EndNode >= 0 && segment.StartNode != segment.EndNode && segment.Radius > 0) {
                         Vector3d axis = segment.EndPoint - segment.StartPoint;
                         double length = axis.Length;
                         if (length > 1e-06) {
@@ -160,7 +160,7 @@ namespace AlreNex.FlowArrows.Model
                 network.Warnings.Add(Labels.l() + ex.Message);
             }
             if (connectionManager != null) {
-                foreach (KeyValuePair<ObjectId, int> item4 in network.SegmentIndexByEntity) {
+                foreach (KeyValuePair<ObjectId, int> item4 in network.GroupIndexByEntity) {
                     ConnectionCollection connectionCollection = null;
                     try {
                         connectionCollection = connectionManager.GetConnections(item4.Key);
@@ -180,8 +180,8 @@ namespace AlreNex.FlowArrows.Model
                             int fromNode = ResolvePortNode(item5.ObjectId1, item5.Port1, portNodes, network, graph);
                             int toNode = ResolvePortNode(item5.ObjectId2, item5.Port2, portNodes, network, graph);
                             if (fromNode >= 0 && toNode >= 0 && graph.TryLink(fromNode, toNode)) {
-                                // NodeCount counts only links that TryLink accepted.
-                                network.NodeCount++;
+                                // LinkCount counts only links that TryLink accepted.
+                                network.LinkCount++;
                             }
                         }
                         catch {
@@ -195,16 +195,16 @@ namespace AlreNex.FlowArrows.Model
             if (network.Segments.Count > 0) {
                 double total = 0;
                 foreach (PipeSegment item6 in network.Segments) {
-                    total += item6.Length;
+                    total += item6.Radius;
                 }
                 // The tolerance is 2% of the mean segment radius, with a floor of 0.0001. For
                 // example, radii of 50 and 30 give a mean of 40 and a tolerance of 0.8. With
                 // no segments it stays at 0.5.
                 tolerance = Math.Max(0.0001, total / network.Segments.Count * 0.02);
             }
-            network.SkippedCount = graph.ConnectNearbyRoots(tolerance);
+            network.NearbyLinkCount = graph.ConnectNearbyRoots(tolerance);
             // Set to the number of arrows found, whether or not they are placed.
-            network.LastBranchId = arrowIds.Count;
+            network.ArrowCount = arrowIds.Count;
             foreach (ObjectId item7 in arrowIds) {
                 bool assigned = false;
                 try {
@@ -220,7 +220,7 @@ namespace AlreNex.FlowArrows.Model
                 if (!assigned) {
                     // Any arrow that throws, finds no group, has no direction, or is rejected is
                     // reported by id.
-                    network.EntityIds.Add(item7);
+                    network.UnassignedArrowIds.Add(item7);
                 }
             }
             // Solve runs last, so arrow directions already constrain the result.
@@ -273,7 +273,7 @@ namespace AlreNex.FlowArrows.Model
                 return value;
             }
             int value2;
-            if (port != null && network.SegmentIndexByEntity.TryGetValue(entityId, out value2)) {
+            if (port != null && network.GroupIndexByEntity.TryGetValue(entityId, out value2)) {
                 try {
                     Vector3 position = ToVector(port.Position);
                     int nearest = FindNearestNode(graph, graph.Groups[value2], position);
@@ -402,7 +402,7 @@ namespace AlreNex.FlowArrows.Model
                     if (connections != null) {
                         foreach (Connection item in connections) {
                             ObjectId part = item.ObjectId1 == arrowId ? item.ObjectId2 : item.ObjectId1;
-                            if (network.SegmentIndexByEntity.TryGetValue(part, out int value) && network.Totals.Groups[value].Members.Count > 0) {
+                            if (network.GroupIndexByEntity.TryGetValue(part, out int value) && network.Graph.Groups[value].Members.Count > 0) {
                                 return value;
                             }
                         }
@@ -417,10 +417,10 @@ namespace AlreNex.FlowArrows.Model
                 double distance = DistanceToSegment(point, current.StartPoint, current.EndPoint);
                 // The reach is six radii, but never less than 25. For example, a radius of 5 gives
                 // 30 and a radius of 2 gives 25.
-                double limit = Math.Max(current.Length * 6, 25);
+                double limit = Math.Max(current.Radius * 6, 25);
                 if (distance <= limit && distance < best) {
                     best = distance;
-                    result = current.Order;
+                    result = current.GroupIndex;
                 }
             }
             if (result >= 0) {
@@ -428,10 +428,10 @@ namespace AlreNex.FlowArrows.Model
             }
             // The last fallback measures only to the segment between each enabled group's first
             // two nodes, accepting up to 1.5 times that span, with the span at least 20.
-            foreach (FlowGroup item2 in network.Totals.Groups) {
+            foreach (FlowGroup item2 in network.Graph.Groups) {
                 if (item2.Enabled && item2.Members.Count >= 2) {
-                    Vector3 first = network.Totals.Nodes[item2.Members[0]].Position;
-                    Vector3 second = network.Totals.Nodes[item2.Members[1]].Position;
+                    Vector3 first = network.Graph.Nodes[item2.Members[0]].Position;
+                    Vector3 second = network.Graph.Nodes[item2.Members[1]].Position;
                     double span = Math.Max((second - first).Magnitude, 20);
                     double distance = DistanceToSegment(point, new Point3d(first.X, first.Y, first.Z), new Point3d(second.X, second.Y, second.Z));
                     // Best is carried over from the pipe pass, which returned if it matched, so

@@ -10,23 +10,23 @@ namespace AlreNex.FlowArrows.Model
     public sealed class PipeSegment
     {
         public ObjectId EntityId;
-        public int StartNode = -1, EndNode = -1, Order;
+        public int StartNode = -1, EndNode = -1, GroupIndex;
         public Point3d StartPoint, EndPoint;
-        public double Length;
+        public double Radius;
         public readonly List<double> Stations = new List<double>();
     }
 
     public sealed class PipelineNetwork
     {
-        public int LastBranchId, NodeCount, SkippedCount;
-        public FlowGraph Totals = new FlowGraph();
+        public int ArrowCount, LinkCount, NearbyLinkCount;
+        public FlowGraph Graph = new FlowGraph();
         public readonly List<PipeSegment> Segments = new List<PipeSegment>();
         /// <summary>
-        /// Maps each entity back to its position in Segments, so it must be kept in step with that
-        /// list.
+        /// Maps each part that got a group to that group's index in Graph.Groups, whether or not it
+        /// has a segment.
         /// </summary>
-        public readonly Dictionary<ObjectId, int> SegmentIndexByEntity = new Dictionary<ObjectId, int>();
-        public readonly List<ObjectId> EntityIds = new List<ObjectId>();
+        public readonly Dictionary<ObjectId, int> GroupIndexByEntity = new Dictionary<ObjectId, int>();
+        public readonly List<ObjectId> UnassignedArrowIds = new List<ObjectId>();
         public readonly List<string> Warnings = new List<string>();
     }
 }
