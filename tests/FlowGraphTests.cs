@@ -16,7 +16,7 @@ namespace AlreNex.FlowArrows.Tests
             return group;
         }
 
-        private static FlowSide Role(FlowGraph graph, FlowGroup group, int member) => graph.Nodes[group.Members[member]].Arrow;
+        private static FlowSide Role(FlowGraph graph, FlowGroup group, int member) => graph.Nodes[group.Members[member]].Role;
 
         [Fact]
         public void RolesSpreadAcrossLinksAndCompleteEnabledGroups()
@@ -34,8 +34,8 @@ namespace AlreNex.FlowArrows.Tests
             graph.Solve();
 
             Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet, FlowSide.Inlet, FlowSide.Outlet, FlowSide.Inlet, FlowSide.Unknown },
-                graph.Nodes.ConvertAll(n => n.Arrow));
-            Vector3 flow = graph.GetSeparationVector(second.Members[0], second.Members[1])!.Value;
+                graph.Nodes.ConvertAll(n => n.Role));
+            Vector3 flow = graph.GetFlowDirection(second.Members[0], second.Members[1])!.Value;
             Assert.Equal(1, flow.X);
         }
 
@@ -82,7 +82,7 @@ namespace AlreNex.FlowArrows.Tests
             graph.TryLink(cross.Members[2], Group(graph, true, (5, West)).Members[0]);
             graph.AssignGroupArrow(cross.Index, East);
             graph.Solve();
-            Assert.Equal(new[] { FlowSide.Outlet, FlowSide.Unknown, FlowSide.Unknown }, cross.Members.ConvertAll(m => graph.Nodes[m].Arrow));
+            Assert.Equal(new[] { FlowSide.Outlet, FlowSide.Unknown, FlowSide.Unknown }, cross.Members.ConvertAll(m => graph.Nodes[m].Role));
         }
 
         [Fact]
@@ -102,12 +102,12 @@ namespace AlreNex.FlowArrows.Tests
         {
             var graph = new FlowGraph();
             FlowGroup pipe = Group(graph, true, (0, West), (10, East));
-            Assert.Null(graph.GetSeparationVector(pipe.Members[0], pipe.Members[1]));
-            graph.Nodes[pipe.Members[0]].Arrow = FlowSide.Inlet;
-            graph.Nodes[pipe.Members[1]].Arrow = FlowSide.Inlet;
-            Assert.Null(graph.GetSeparationVector(pipe.Members[0], pipe.Members[1]));
-            graph.Nodes[pipe.Members[0]].Arrow = FlowSide.Unknown;
-            Assert.Equal(-1, graph.GetSeparationVector(pipe.Members[0], pipe.Members[1])!.Value.X);
+            Assert.Null(graph.GetFlowDirection(pipe.Members[0], pipe.Members[1]));
+            graph.Nodes[pipe.Members[0]].Role = FlowSide.Inlet;
+            graph.Nodes[pipe.Members[1]].Role = FlowSide.Inlet;
+            Assert.Null(graph.GetFlowDirection(pipe.Members[0], pipe.Members[1]));
+            graph.Nodes[pipe.Members[0]].Role = FlowSide.Unknown;
+            Assert.Equal(-1, graph.GetFlowDirection(pipe.Members[0], pipe.Members[1])!.Value.X);
         }
     }
 }

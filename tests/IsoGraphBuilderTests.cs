@@ -75,7 +75,7 @@ namespace AlreNex.FlowArrows.Tests
             PipelineNetwork network = plant.Graph();
 
             Assert.Empty(network.UnassignedArrowIds);
-            FlowSide[] Roles(int group) => network.Graph.Groups[group].Members.Select(m => network.Graph.Nodes[m].Arrow).ToArray();
+            FlowSide[] Roles(int group) => network.Graph.Groups[group].Members.Select(m => network.Graph.Nodes[m].Role).ToArray();
             Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.GroupIndexByEntity[connected.ObjectId]));
             Assert.Equal(new[] { FlowSide.Outlet, FlowSide.Inlet }, Roles(network.GroupIndexByEntity[near.ObjectId]));
             Assert.Equal(new[] { FlowSide.Inlet, FlowSide.Outlet }, Roles(network.GroupIndexByEntity[fitting.ObjectId]));

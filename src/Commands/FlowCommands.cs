@@ -156,7 +156,7 @@ public class FlowCommands
         {
             // A segment gets an arrow only when its end roles give a single direction; otherwise
             // it goes into the unmatched list.
-            var closure = buffer.Plan.Graph.GetSeparationVector(edge.StartNode, edge.EndNode);
+            var closure = buffer.Plan.Graph.GetFlowDirection(edge.StartNode, edge.EndNode);
             if (closure.HasValue)
             {
                 var direction = edge.EndPoint - edge.StartPoint;

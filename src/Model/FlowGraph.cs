@@ -61,7 +61,7 @@ public sealed class FlowNode
     public string Label = null!;
     public Vector3 Position;
     public Vector3 Direction;
-    public FlowSide Arrow = FlowSide.Unknown;
+    public FlowSide Role = FlowSide.Unknown;
     /// <summary>
     /// Indices into FlowGraph.Nodes; TryLink adds each link to both ends, so the lists stay
     /// symmetric.
@@ -248,23 +248,22 @@ public sealed class FlowGraph
         return linked;
     }
 
-    private void SetArrow(int index, FlowSide side)
+    private void SetRole(int index, FlowSide side)
     {
         FlowNode node = Nodes[index];
         // Only the first assignment queues the node, so each node spreads its role once and
         // propagation ends.
-        if (node.Arrow == FlowSide.Unknown)
+        if (node.Role == FlowSide.Unknown)
         {
-            node.Arrow = side;
+            node.Role = side;
             pending.Enqueue(index);
             return;
         }
 
-        if (node.Arrow != side)
+        if (node.Role != side)
         {
             // Çelişen yön ataması
-            int conflicts = ConflictCount;
-            ConflictCount = conflicts + 1;
+            ConflictCount++;
         }
     }
 
@@ -304,12 +303,12 @@ public sealed class FlowGraph
         // A score must pass 0.3 to count, so ends at right angles to the flow get no role.
         if (inlet >= 0 && bestAgainst > 0.3)
         {
-            SetArrow(inlet, FlowSide.Inlet);
+            SetRole(inlet, FlowSide.Inlet);
         }
         // In a one-end group the same node wins both scores and is given only the inlet role.
         if (outlet >= 0 && outlet != inlet && bestAlong > 0.3)
         {
-            SetArrow(outlet, FlowSide.Outlet);
+            SetRole(outlet, FlowSide.Outlet);
         }
 
         // The group counts as seeded only if at least one end passed the threshold.
@@ -317,10 +316,7 @@ public sealed class FlowGraph
         {
             return false;
         }
-        {
-            int counter = SeededGroupCount;
-            SeededGroupCount = counter + 1;
-        }
+        SeededGroupCount++;
         return true;
     }
 
@@ -344,7 +340,7 @@ public sealed class FlowGraph
             {
                 // A linked neighbour always takes the opposite role: flow leaving one end enters
                 // the next.
-                SetArrow(i, start.Arrow == FlowSide.Inlet ? FlowSide.Outlet : FlowSide.Inlet);
+                SetRole(i, start.Role == FlowSide.Inlet ? FlowSide.Outlet : FlowSide.Inlet);
             }
             // The group is checked after every dequeue, so a group whose last unknown end can be
             // inferred is completed during propagation.
@@ -352,12 +348,12 @@ public sealed class FlowGraph
         }
     }
 
-    private void CountArrows(FlowGroup group, out int inlets, out int outlets, out int unknown)
+    private void CountRoles(FlowGroup group, out int inlets, out int outlets, out int unknown)
     {
         inlets = outlets = unknown = 0;
         foreach (int i in group.Members)
         {
-            FlowSide side = Nodes[i].Arrow;
+            FlowSide side = Nodes[i].Role;
             if (side == FlowSide.Outlet)
             {
                 outlets++;
@@ -383,7 +379,7 @@ public sealed class FlowGraph
             return;
         }
 
-        CountArrows(group, out int inlets, out int outlets, out int unknown);
+        CountRoles(group, out int inlets, out int outlets, out int unknown);
         // Completion only happens when exactly one end is unknown; with more, the roles are
         // ambiguous.
         if (unknown != 1)
@@ -409,9 +405,9 @@ public sealed class FlowGraph
 
         foreach (int i in group.Members)
         {
-            if (Nodes[i].Arrow == FlowSide.Unknown)
+            if (Nodes[i].Role == FlowSide.Unknown)
             {
-                SetArrow(i, side);
+                SetRole(i, side);
             }
         }
     }
@@ -427,7 +423,7 @@ public sealed class FlowGraph
             {
                 continue;
             }
-            CountArrows(group, out int inlets, out int outlets, out int unknown);
+            CountRoles(group, out int inlets, out int outlets, out int unknown);
             // With exactly one inlet, every unknown end is made an outlet.
             if (inlets != 1 || unknown < 1)
             {
@@ -435,9 +431,9 @@ public sealed class FlowGraph
             }
             foreach (int i in group.Members)
             {
-                if (Nodes[i].Arrow == FlowSide.Unknown)
+                if (Nodes[i].Role == FlowSide.Unknown)
                 {
-                    SetArrow(i, FlowSide.Inlet == FlowSide.Inlet ? FlowSide.Outlet : FlowSide.Outlet);
+                    SetRole(i, FlowSide.Outlet);
                 }
             }
             // The method returns after the first group it changes so that propagation runs before
@@ -456,7 +452,7 @@ public sealed class FlowGraph
             {
                 continue;
             }
-            CountArrows(group, out int inlets, out int outlets, out int unknown);
+            CountRoles(group, out int inlets, out int outlets, out int unknown);
             if (outlets != 1 || inlets != 0 || unknown < 1)
             {
                 continue;
@@ -465,7 +461,7 @@ public sealed class FlowGraph
             FlowNode outlet = null!;
             foreach (int i in group.Members)
             {
-                if (Nodes[i].Arrow == FlowSide.Outlet)
+                if (Nodes[i].Role == FlowSide.Outlet)
                 {
                     outlet = Nodes[i];
                 }
@@ -478,7 +474,7 @@ public sealed class FlowGraph
             {
                 // Ends without links are skipped because an inlet role on them would not spread
                 // anywhere.
-                if (Nodes[i].Arrow != FlowSide.Unknown || Nodes[i].Neighbors.Count == 0)
+                if (Nodes[i].Role != FlowSide.Unknown || Nodes[i].Neighbors.Count == 0)
                 {
                     continue;
                 }
@@ -492,7 +488,7 @@ public sealed class FlowGraph
 
             if (candidate >= 0)
             {
-                SetArrow(candidate, FlowSide.Inlet);
+                SetRole(candidate, FlowSide.Inlet);
                 return true;
             }
         }
@@ -507,7 +503,7 @@ public sealed class FlowGraph
             {
                 continue;
             }
-            CountArrows(group, out int inlets, out int outlets, out int unknown);
+            CountRoles(group, out int inlets, out int outlets, out int unknown);
             // Applies to groups that have outlets but no inlet, when exactly one linked end is
             // still unknown.
             if (!(outlets >= 1 && inlets == 0 && unknown >= 1))
@@ -519,7 +515,7 @@ public sealed class FlowGraph
             int count = 0;
             foreach (int i in group.Members)
             {
-                if (Nodes[i].Arrow == FlowSide.Unknown && Nodes[i].Neighbors.Count > 0)
+                if (Nodes[i].Role == FlowSide.Unknown && Nodes[i].Neighbors.Count > 0)
                 {
                     candidate = i;
                     count++;
@@ -528,7 +524,7 @@ public sealed class FlowGraph
 
             if (count == 1)
             {
-                SetArrow(candidate, FlowSide.Inlet);
+                SetRole(candidate, FlowSide.Inlet);
                 return true;
             }
         }
@@ -536,7 +532,7 @@ public sealed class FlowGraph
     }
 
     // İki uç arasındaki akış yönünü döndür; belirsiz ya da çelişkiliyse null
-    public Vector3? GetSeparationVector(int fromIndex, int toIndex)
+    public Vector3? GetFlowDirection(int fromIndex, int toIndex)
     {
         FlowNode start = Nodes[fromIndex];
         FlowNode end = Nodes[toIndex];
@@ -550,11 +546,11 @@ public sealed class FlowGraph
         int sign = 0;
         // Either end's role can fix the sign; if the two ends disagree, the result is null rather
         // than one of them.
-        if (start.Arrow == FlowSide.Inlet || end.Arrow == FlowSide.Outlet)
+        if (start.Role == FlowSide.Inlet || end.Role == FlowSide.Outlet)
         {
             sign = 1;
         }
-        if (start.Arrow == FlowSide.Outlet || end.Arrow == FlowSide.Inlet)
+        if (start.Role == FlowSide.Outlet || end.Role == FlowSide.Inlet)
         {
             if (sign == 1)
             {
