@@ -51,7 +51,7 @@ namespace AlreNex.FlowArrows.Tests
             {
                 double radius = pipe.OuterDiameter / 2;
                 Point3d from = flow.DotProduct(pipe.EndPoint - pipe.StartPoint) > 0 ? pipe.StartPoint : pipe.EndPoint;
-                var expected = SpacingMath.ComputeSpacing(pipe.StartPoint.DistanceTo(pipe.EndPoint), SpacingMath.ScaleByFactor(radius, 1), 3000);
+                var expected = SpacingMath.ComputeSpacing(pipe.StartPoint.DistanceTo(pipe.EndPoint), SpacingMath.MarkerLength(radius, 1), 3000);
                 var mine = markers.Where(m => (string)m.XData!.AsArray()[2].Value == pipe.ObjectId.Handle.ToString()).ToList();
                 Assert.Equal(expected.Count, mine.Count);
                 expectedCount += expected.Count;

@@ -17,8 +17,8 @@ namespace AlreNex.FlowArrows.Tests
         [Fact]
         public void PositionNearAStationMovesUpElseDown()
         {
-            Assert.Equal(new[] { 5, 15.825, 25 }, SpacingMath.ComputeSpacing(30, 1, 10, layer: new[] { 14.8 }), new Close());
-            Assert.Equal(new[] { 5, 14.175, 25 }, SpacingMath.ComputeSpacing(30, 1, 10, layer: new[] { 15.2 }), new Close());
+            Assert.Equal(new[] { 5, 15.825, 25 }, SpacingMath.ComputeSpacing(30, 1, 10, stations: new[] { 14.8 }), new Close());
+            Assert.Equal(new[] { 5, 14.175, 25 }, SpacingMath.ComputeSpacing(30, 1, 10, stations: new[] { 15.2 }), new Close());
         }
 
         [Fact]

@@ -68,7 +68,7 @@ public class FlowCommands
                     var edge = item.Key;
                     var closure1 = item.Value;
                     double lineLength = edge.StartPoint.DistanceTo(edge.EndPoint);
-                    double scale0 = SpacingMath.ScaleByFactor(edge.Radius, rules.ScaleFactor);
+                    double scale0 = SpacingMath.MarkerLength(edge.Radius, rules.ScaleFactor);
 
                     // The arrows run from StartPoint when the flow points toward EndPoint, and
                     // from EndPoint otherwise.
@@ -86,7 +86,7 @@ public class FlowCommands
                         }
                     }
 
-                    var positions = SpacingMath.ComputeSpacing(lineLength, scale0, scale, layer: rangeFrom);
+                    var positions = SpacingMath.ComputeSpacing(lineLength, scale0, scale, stations: rangeFrom);
                     if (positions.Count == 0)
                     {
                         continue;
