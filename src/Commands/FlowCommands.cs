@@ -18,7 +18,7 @@ public class FlowCommands
     [CommandMethod("CDFLOW")]
     public void RunFlowArrows()
     {
-        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        var document = AcadApp.DocumentManager.MdiActiveDocument;
         if (document == null)
         {
             return;
@@ -26,28 +26,28 @@ public class FlowCommands
 
         var editor = document.Editor;
         var database = document.Database;
-        var rules = MarkerSettings.Load();
-        double scale = GetDefaultSpacing(database, rules);
+        var settings = MarkerSettings.Load();
+        double spacing = GetDefaultSpacing(database, settings);
 
         try
         {
             using (document.LockDocument())
             {
-                int number;
+                int erased;
                 using (var transaction = database.TransactionManager.StartTransaction())
                 {
                     // Earlier arrows are erased and committed in a separate transaction before the
                     // analysis, so a failure later does not bring them back.
-                    number = FlowArrowBuilder.EraseUnusedArrows(database, transaction);
+                    erased = FlowArrowBuilder.EraseUnusedArrows(database, transaction);
                     transaction.Commit();
                 }
 
                 using var transaction2 = database.TransactionManager.StartTransaction();
-                var buffer = Analyze(database, transaction2, rules);
-                var closure = buffer.Plan;
+                var result = Analyze(database, transaction2, settings);
+                var network = result.Network;
                 // A zero ArrowCount means nothing was found to analyse; the erase above has
                 // already been committed.
-                if (closure.ArrowCount == 0)
+                if (network.ArrowCount == 0)
                 {
                     transaction2.Commit();
                     editor.WriteMessage(Labels.y());
@@ -55,83 +55,83 @@ public class FlowCommands
                 }
 
                 FlowArrowBuilder.EnsureRegApp(database, transaction2);
-                ObjectId layerId = FlowArrowBuilder.EnsureLayer(database, transaction2, rules, out bool layer);
+                ObjectId layerId = FlowArrowBuilder.EnsureLayer(database, transaction2, settings, out bool relockLayer);
                 // The arrow block is only defined when at least one segment has a direction.
-                ObjectId blockId = buffer.Arrows.Count > 0
-                    ? FlowArrowBuilder.EnsureFlowArrowBlock(database, transaction2, rules)
+                ObjectId blockId = result.Arrows.Count > 0
+                    ? FlowArrowBuilder.EnsureFlowArrowBlock(database, transaction2, settings)
                     : ObjectId.Null;
                 var model = (BlockTableRecord)transaction2.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
 
-                int brightness = 0;
-                foreach (var item in buffer.Arrows)
+                int placed = 0;
+                foreach (var item in result.Arrows)
                 {
-                    var edge = item.Key;
-                    var closure1 = item.Value;
-                    double lineLength = edge.StartPoint.DistanceTo(edge.EndPoint);
-                    double scale0 = SpacingMath.MarkerLength(edge.Radius, rules.ScaleFactor);
+                    var segment = item.Key;
+                    var flow = item.Value;
+                    double lineLength = segment.StartPoint.DistanceTo(segment.EndPoint);
+                    double markerLength = SpacingMath.MarkerLength(segment.Radius, settings.ScaleFactor);
 
                     // The arrows run from StartPoint when the flow points toward EndPoint, and
                     // from EndPoint otherwise.
-                    bool isClosed = closure1.DotProduct(edge.EndPoint - edge.StartPoint) >= 0;
+                    bool fromStart = flow.DotProduct(segment.EndPoint - segment.StartPoint) >= 0;
 
-                    List<double>? rangeFrom = null;
-                    if (edge.Stations.Count > 0)
+                    List<double>? stations = null;
+                    if (segment.Stations.Count > 0)
                     {
-                        rangeFrom = new List<double>(edge.Stations.Count);
-                        foreach (double j in edge.Stations)
+                        stations = new List<double>(segment.Stations.Count);
+                        foreach (double station in segment.Stations)
                         {
                             // Station distances are measured from StartPoint, so they are mirrored
                             // when the arrows start from EndPoint.
-                            rangeFrom.Add(isClosed ? j : lineLength - j);
+                            stations.Add(fromStart ? station : lineLength - station);
                         }
                     }
 
-                    var positions = SpacingMath.ComputeSpacing(lineLength, scale0, scale, stations: rangeFrom);
+                    var positions = SpacingMath.ComputeSpacing(lineLength, markerLength, spacing, stations: stations);
                     if (positions.Count == 0)
                     {
                         continue;
                     }
 
-                    var startPoint = isClosed ? edge.StartPoint : edge.EndPoint;
-                    var closureVector = closure1.GetNormal();
-                    foreach (double item2 in positions)
+                    var startPoint = fromStart ? segment.StartPoint : segment.EndPoint;
+                    var direction = flow.GetNormal();
+                    foreach (double distance in positions)
                     {
                         // Each position is a distance along the unit flow vector from the chosen
                         // start point.
-                        var position = startPoint + closureVector * item2;
-                        var insertedBlock = FlowArrowBuilder.CreateArrowReference(blockId, layerId, position, closureVector, edge.Radius, edge.EntityId.Handle);
-                        model.AppendEntity(insertedBlock);
-                        transaction2.AddNewlyCreatedDBObject(insertedBlock, add: true);
-                        FlowArrowBuilder.AttachXData(insertedBlock, edge.EntityId.Handle);
-                        brightness++;
+                        var position = startPoint + direction * distance;
+                        var marker = FlowArrowBuilder.CreateArrowReference(blockId, layerId, position, direction, segment.Radius, segment.EntityId.Handle);
+                        model.AppendEntity(marker);
+                        transaction2.AddNewlyCreatedDBObject(marker, add: true);
+                        FlowArrowBuilder.AttachXData(marker, segment.EntityId.Handle);
+                        placed++;
                     }
                 }
 
                 // The layer is only locked when EnsureLayer reports that it asked for this, and
                 // the lock happens after the arrows are placed.
-                if (layer)
+                if (relockLayer)
                 {
                     var layerTableRecord = (LayerTableRecord)transaction2.GetObject(layerId, OpenMode.ForWrite);
                     layerTableRecord.IsLocked = true;
                 }
 
                 transaction2.Commit();
-                editor.WriteMessage(Labels.Z(), closure.ArrowCount, closure.UnassignedArrowIds.Count);
-                editor.WriteMessage(Labels.z(), closure.Segments.Count, buffer.Arrows.Count, buffer.Unmatched.Count);
-                editor.WriteMessage(Labels.aA(), closure.LinkCount, closure.NearbyLinkCount, closure.Graph.ConflictCount);
-                editor.WriteMessage(Labels.aa(), brightness, number, scale, rules.LayerName);
+                editor.WriteMessage(Labels.Z(), network.ArrowCount, network.UnassignedArrowIds.Count);
+                editor.WriteMessage(Labels.z(), network.Segments.Count, result.Arrows.Count, result.Unmatched.Count);
+                editor.WriteMessage(Labels.aA(), network.LinkCount, network.NearbyLinkCount, network.Graph.ConflictCount);
+                editor.WriteMessage(Labels.aa(), placed, erased, spacing, settings.LayerName);
 
-                foreach (string item3 in closure.Warnings)
+                foreach (string warning in network.Warnings)
                 {
-                    editor.WriteMessage(Labels.aB() + item3);
+                    editor.WriteMessage(Labels.aB() + warning);
                 }
 
-                if (buffer.Unmatched.Count > 0 || closure.UnassignedArrowIds.Count > 0)
+                if (result.Unmatched.Count > 0 || network.UnassignedArrowIds.Count > 0)
                 {
                     editor.WriteMessage(Labels.ab());
                 }
 
-                if (closure.Graph.ConflictCount > 0)
+                if (network.Graph.ConflictCount > 0)
                 {
                     editor.WriteMessage(Labels.aC());
                 }
@@ -147,35 +147,35 @@ public class FlowCommands
 
     private static FlowResult Analyze(Database database, Transaction transaction, MarkerSettings settings)
     {
-        var buffer = new FlowResult
+        var result = new FlowResult
         {
-            Plan = IsoGraphBuilder.BuildGraph(database, transaction, settings)
+            Network = IsoGraphBuilder.BuildGraph(database, transaction, settings)
         };
 
-        foreach (var edge in buffer.Plan.Segments)
+        foreach (var segment in result.Network.Segments)
         {
             // A segment gets an arrow only when its end roles give a single direction; otherwise
             // it goes into the unmatched list.
-            var closure = buffer.Plan.Graph.GetFlowDirection(edge.StartNode, edge.EndNode);
-            if (closure.HasValue)
+            var flow = result.Network.Graph.GetFlowDirection(segment.StartNode, segment.EndNode);
+            if (flow.HasValue)
             {
-                var direction = edge.EndPoint - edge.StartPoint;
-                var separation = closure.Value;
+                var direction = segment.EndPoint - segment.StartPoint;
+                var axis = flow.Value;
                 // The segment vector is flipped to point with the flow, keeping its length.
-                if (direction.DotProduct(new Vector3d(separation.X, separation.Y, separation.Z)) < 0)
+                if (direction.DotProduct(new Vector3d(axis.X, axis.Y, axis.Z)) < 0)
                 {
                     direction = -direction;
                 }
 
-                buffer.Arrows.Add(new KeyValuePair<PipeSegment, Vector3d>(edge, direction));
+                result.Arrows.Add(new KeyValuePair<PipeSegment, Vector3d>(segment, direction));
             }
             else
             {
-                buffer.Unmatched.Add(edge.EntityId);
+                result.Unmatched.Add(segment.EntityId);
             }
         }
 
-        return buffer;
+        return result;
     }
 
     public static double GetDefaultSpacing(Database database, MarkerSettings settings)
@@ -205,7 +205,7 @@ public class FlowCommands
     [CommandMethod("CDFLOWCHECK", CommandFlags.Redraw)]
     public void CheckFlowArrows()
     {
-        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        var document = AcadApp.DocumentManager.MdiActiveDocument;
         if (document == null)
         {
             return;
@@ -216,12 +216,12 @@ public class FlowCommands
 
         try
         {
-            FlowResult closure;
+            FlowResult result;
             using (document.LockDocument())
             {
                 using (var transaction = database.TransactionManager.StartTransaction())
                 {
-                    closure = Analyze(database, transaction, MarkerSettings.Load());
+                    result = Analyze(database, transaction, MarkerSettings.Load());
                     // Analysis only reads the drawing; the commit just closes the transaction.
                     transaction.Commit();
                 }
@@ -229,17 +229,17 @@ public class FlowCommands
 
             // Unmatched segments and arrows that found no group are selected together for the user
             // to inspect.
-            var list = new List<ObjectId>(closure.Unmatched);
-            list.AddRange(closure.Plan.UnassignedArrowIds);
-            editor.WriteMessage(Labels.aD(), closure.Plan.ArrowCount, closure.Arrows.Count, closure.Unmatched.Count, closure.Plan.UnassignedArrowIds.Count, closure.Plan.Graph.ConflictCount);
-            if (list.Count == 0)
+            var selection = new List<ObjectId>(result.Unmatched);
+            selection.AddRange(result.Network.UnassignedArrowIds);
+            editor.WriteMessage(Labels.aD(), result.Network.ArrowCount, result.Arrows.Count, result.Unmatched.Count, result.Network.UnassignedArrowIds.Count, result.Network.Graph.ConflictCount);
+            if (selection.Count == 0)
             {
                 editor.WriteMessage(Labels.ad());
                 return;
             }
 
-            editor.SetImpliedSelection(list.ToArray());
-            editor.WriteMessage(Labels.aE(), list.Count);
+            editor.SetImpliedSelection(selection.ToArray());
+            editor.WriteMessage(Labels.aE(), selection.Count);
         }
         catch (System.Exception ex)
         {
@@ -258,7 +258,7 @@ public class FlowCommands
     [CommandMethod("CDFLOWCLEAR")]
     public void ClearFlowArrows()
     {
-        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        var document = AcadApp.DocumentManager.MdiActiveDocument;
         if (document == null)
         {
             return;
@@ -269,9 +269,9 @@ public class FlowCommands
             using (document.LockDocument())
             using (var transaction = document.Database.TransactionManager.StartTransaction())
             {
-                int number = FlowArrowBuilder.EraseUnusedArrows(document.Database, transaction);
+                int erased = FlowArrowBuilder.EraseUnusedArrows(document.Database, transaction);
                 transaction.Commit();
-                document.Editor.WriteMessage(Labels.ae(), number);
+                document.Editor.WriteMessage(Labels.ae(), erased);
             }
         }
         catch (System.Exception ex)
@@ -295,7 +295,7 @@ public class FlowCommands
         {
             // When the system variable read here is 0, the command-line prompts are used instead
             // of the window.
-            if (System.Convert.ToInt16(AcadApp.GetSystemVariable(Labels.aF())) == 0)
+            if (Convert.ToInt16(AcadApp.GetSystemVariable(Labels.aF())) == 0)
             {
                 RunCommandLineSettings();
                 return;
@@ -308,16 +308,16 @@ public class FlowCommands
                 return; // vazgeçildi
             }
 
-            Autodesk.AutoCAD.ApplicationServices.Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document document = AcadApp.DocumentManager.MdiActiveDocument;
             document?.Editor.WriteMessage(Labels.af());
             if (window.ApplyNow && document != null)
             {
-                this.RunFlowArrows();
+                RunFlowArrows();
             }
         }
         catch (System.Exception ex)
         {
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(Labels.aG() + ex.Message);
+            AcadApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(Labels.aG() + ex.Message);
         }
     }
 
@@ -341,48 +341,48 @@ public class FlowCommands
     [CommandMethod("CDFLOWCLI")]
     public void RunCommandLineSettings()
     {
-        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        var document = AcadApp.DocumentManager.MdiActiveDocument;
         if (document == null)
         {
             return;
         }
 
         var editor = document.Editor;
-        var rules = MarkerSettings.Load();
+        var settings = MarkerSettings.Load();
 
         // The default shown in the prompt is worked out with fresh settings, so it is the unit
         // default and ignores the saved spacing.
-        var options = new PromptDoubleOptions(Labels.aH() + GetDefaultSpacing(document.Database, new MarkerSettings()).ToString(Labels.X()) + Labels.Y())
+        var spacingOptions = new PromptDoubleOptions(Labels.aH() + GetDefaultSpacing(document.Database, new MarkerSettings()).ToString(Labels.X()) + Labels.Y())
         {
             AllowNegative = false,
             AllowZero = true,
-            DefaultValue = rules.Spacing,
+            DefaultValue = settings.Spacing,
             UseDefaultValue = true
         };
-        var done = editor.GetDouble(options);
-        if (done.Status != PromptStatus.OK)
+        var spacingResult = editor.GetDouble(spacingOptions);
+        if (spacingResult.Status != PromptStatus.OK)
         {
             return;
         }
 
-        rules.Spacing = done.Value;
+        settings.Spacing = spacingResult.Value;
 
-        var options2 = new PromptKeywordOptions(Labels.ah())
+        var insulationOptions = new PromptKeywordOptions(Labels.ah())
         {
             AllowNone = true
         };
-        options2.Keywords.Add(Labels.aI());
-        options2.Keywords.Add(Labels.ai());
-        options2.Keywords.Default = rules.UseInsulation ? Labels.aI() : Labels.ai();
-        var done2 = editor.GetKeywords(options2);
+        insulationOptions.Keywords.Add(Labels.aI());
+        insulationOptions.Keywords.Add(Labels.ai());
+        insulationOptions.Keywords.Default = settings.UseInsulation ? Labels.aI() : Labels.ai();
+        var insulationResult = editor.GetKeywords(insulationOptions);
         // Escaping the keyword prompt keeps the previous insulation choice, but the new spacing is
         // still saved.
-        if (done2.Status == PromptStatus.OK)
+        if (insulationResult.Status == PromptStatus.OK)
         {
-            rules.UseInsulation = done2.StringResult == Labels.aI();
+            settings.UseInsulation = insulationResult.StringResult == Labels.aI();
         }
 
-        rules.Save();
+        settings.Save();
         editor.WriteMessage(Labels.aJ());
     }
 
@@ -395,7 +395,7 @@ public class FlowCommands
     // Analiz sonuçları
     private sealed class FlowResult
     {
-        public PipelineNetwork Plan;
+        public PipelineNetwork Network;
         public readonly List<KeyValuePair<PipeSegment, Vector3d>> Arrows = new List<KeyValuePair<PipeSegment, Vector3d>>();
         public readonly List<ObjectId> Unmatched = new List<ObjectId>();
     }
