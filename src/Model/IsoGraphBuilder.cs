@@ -37,11 +37,11 @@ namespace AlreNex.FlowArrows.Model
             List<ObjectId> arrowIds = new List<ObjectId>();
             RXClass partClass = RXObject.GetClass(typeof(Part));
             BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForRead);
-            foreach (ObjectId item in modelSpace) {
-                if (!item.IsErased && item.ObjectClass.IsDerivedFrom(partClass)) {
+            foreach (ObjectId entityId in modelSpace) {
+                if (!entityId.IsErased && entityId.ObjectClass.IsDerivedFrom(partClass)) {
                     Part part;
                     try {
-                        part = transaction.GetObject(item, OpenMode.ForRead) as Part;
+                        part = transaction.GetObject(entityId, OpenMode.ForRead) as Part;
                     }
                     catch {
                         continue;
@@ -52,45 +52,45 @@ namespace AlreNex.FlowArrows.Model
                     // Arrow symbols are only collected here; they are placed after every group
                     // exists, so that they can search all segments.
                     if (part is IsoArrowSymbol) {
-                        arrowIds.Add(item);
+                        arrowIds.Add(entityId);
                         continue;
                     }
                     if (part is IsoSymbol || part is Support || part is CenterOfGravity) {
                         continue;
                     }
                     // Equipment and excluded part types still get a group, but it is disabled.
-                    bool flag = !(part is Equipment) && !IsExcludedPart(part);
+                    bool enabled = !(part is Equipment) && !IsExcludedPart(part);
                     string name = part.GetType().Name;
-                    FlowGroup group = graph.AddGroup(name, item, flag);
+                    FlowGroup group = graph.AddGroup(name, entityId, enabled);
                     // Every part that gets a group is registered here, even one with no ports, so
                     // that connection and arrow lookups can resolve it.
-                    network.GroupIndexByEntity[item] = group.Index;
-                    PortCollection portCollection = null;
+                    network.GroupIndexByEntity[entityId] = group.Index;
+                    PortCollection ports = null;
                     try {
-                        portCollection = part.GetPorts(PortType.All);
+                        ports = part.GetPorts(PortType.All);
                     }
                     catch {
                     }
-                    if (portCollection == null) {
+                    if (ports == null) {
                         continue;
                     }
                     // Ports are deduplicated per part by signature, so a repeated port never adds
                     // a second node at the same place.
-                    HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (Port item2 in portCollection) {
+                    HashSet<string> signatures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (Port port in ports) {
                         try {
-                            if (item2 == null || item2.IsSymbolic || item2.IsNull) {
+                            if (port == null || port.IsSymbolic || port.IsNull) {
                                 continue;
                             }
-                            string signature = GetPortSignature(item2);
-                            if (!hashSet.Add(signature)) {
+                            string signature = GetPortSignature(port);
+                            if (!signatures.Add(signature)) {
                                 continue;
                             }
-                            FlowNode node = graph.AddNode(group, item2.Name, ToVector(item2.Position), ToVector(item2.Direction));
-                            if (!string.IsNullOrEmpty(item2.Name)) {
+                            FlowNode node = graph.AddNode(group, port.Name, ToVector(port.Position), ToVector(port.Direction));
+                            if (!string.IsNullOrEmpty(port.Name)) {
                                 // Unnamed ports get a node but no key; connections to them can
                                 // only resolve through the position fallback.
-                                portNodes[MakePortKey(item, item2.Name)] = node.Index;
+                                portNodes[MakePortKey(entityId, port.Name)] = node.Index;
                             }
                         }
                         catch {
@@ -100,7 +100,7 @@ namespace AlreNex.FlowArrows.Model
                         continue;
                     }
                     PipeSegment segment = new PipeSegment();
-                    segment.EntityId = item;
+                    segment.EntityId = entityId;
                     segment.GroupIndex = group.Index;
                     try {
                         segment.StartPoint = pipe.StartPoint;
@@ -133,9 +133,9 @@ namespace AlreNex.FlowArrows.Model
                         double length = axis.Length;
                         if (length > 1e-06) {
                             Vector3d direction = axis / length;
-                            foreach (int item3 in group.Members) {
-                                if (item3 != segment.StartNode && item3 != segment.EndNode) {
-                                    Vector3 position = graph.Nodes[item3].Position;
+                            foreach (int member in group.Members) {
+                                if (member != segment.StartNode && member != segment.EndNode) {
+                                    Vector3 position = graph.Nodes[member].Position;
                                     // Projects each other node onto the pipe axis; only strictly
                                     // interior stations are kept, so the end nodes never appear
                                     // twice.
@@ -160,25 +160,25 @@ namespace AlreNex.FlowArrows.Model
                 network.Warnings.Add(Labels.l() + ex.Message);
             }
             if (connectionManager != null) {
-                foreach (KeyValuePair<ObjectId, int> item4 in network.GroupIndexByEntity) {
-                    ConnectionCollection connectionCollection = null;
+                foreach (KeyValuePair<ObjectId, int> entry in network.GroupIndexByEntity) {
+                    ConnectionCollection connections = null;
                     try {
-                        connectionCollection = connectionManager.GetConnections(item4.Key);
+                        connections = connectionManager.GetConnections(entry.Key);
                     }
                     catch {
                     }
-                    if (connectionCollection == null) {
+                    if (connections == null) {
                         continue;
                     }
-                    foreach (Connection item5 in connectionCollection) {
+                    foreach (Connection connection in connections) {
                         try {
                             // External connections are skipped; only links between model entities
                             // are added.
-                            if (item5 == null || item5.IsExternal) {
+                            if (connection == null || connection.IsExternal) {
                                 continue;
                             }
-                            int fromNode = ResolvePortNode(item5.ObjectId1, item5.Port1, portNodes, network, graph);
-                            int toNode = ResolvePortNode(item5.ObjectId2, item5.Port2, portNodes, network, graph);
+                            int fromNode = ResolvePortNode(connection.ObjectId1, connection.Port1, portNodes, network, graph);
+                            int toNode = ResolvePortNode(connection.ObjectId2, connection.Port2, portNodes, network, graph);
                             if (fromNode >= 0 && toNode >= 0 && graph.TryLink(fromNode, toNode)) {
                                 // LinkCount counts only links that TryLink accepted.
                                 network.LinkCount++;
@@ -194,8 +194,8 @@ namespace AlreNex.FlowArrows.Model
             double tolerance = 0.5;
             if (network.Segments.Count > 0) {
                 double total = 0;
-                foreach (PipeSegment item6 in network.Segments) {
-                    total += item6.Radius;
+                foreach (PipeSegment segment in network.Segments) {
+                    total += segment.Radius;
                 }
                 // The tolerance is 2% of the mean segment radius, with a floor of 0.0001. For
                 // example, radii of 50 and 30 give a mean of 40 and a tolerance of 0.8. With
@@ -205,12 +205,12 @@ namespace AlreNex.FlowArrows.Model
             network.NearbyLinkCount = graph.ConnectNearbyRoots(tolerance);
             // Set to the number of arrows found, whether or not they are placed.
             network.ArrowCount = arrowIds.Count;
-            foreach (ObjectId item7 in arrowIds) {
+            foreach (ObjectId arrowId in arrowIds) {
                 bool assigned = false;
                 try {
-                    IsoArrowSymbol arrow = (IsoArrowSymbol)transaction.GetObject(item7, OpenMode.ForRead);
+                    IsoArrowSymbol arrow = (IsoArrowSymbol)transaction.GetObject(arrowId, OpenMode.ForRead);
                     Vector3d direction = GetArrowDirection(arrow);
-                    int groupIndex = FindArrowGroup(connectionManager, item7, ((Part)arrow).Position, network);
+                    int groupIndex = FindArrowGroup(connectionManager, arrowId, ((Part)arrow).Position, network);
                     if (groupIndex >= 0 && direction.Length > 1e-09) {
                         assigned = graph.AssignGroupArrow(groupIndex, ToVector(direction));
                     }
@@ -220,7 +220,7 @@ namespace AlreNex.FlowArrows.Model
                 if (!assigned) {
                     // Any arrow that throws, finds no group, has no direction, or is rejected is
                     // reported by id.
-                    network.UnassignedArrowIds.Add(item7);
+                    network.UnassignedArrowIds.Add(arrowId);
                 }
             }
             // Solve runs last, so arrow directions already constrain the result.
@@ -267,16 +267,14 @@ namespace AlreNex.FlowArrows.Model
         /// </summary>
         private static int ResolvePortNode(ObjectId entityId, Port port, Dictionary<string, int> portNodes, PipelineNetwork network, FlowGraph graph)
         {
-            string text = GetPortName(port);
-            int value;
-            if (!string.IsNullOrEmpty(text) && portNodes.TryGetValue(MakePortKey(entityId, text), out value)) {
-                return value;
+            string name = GetPortName(port);
+            if (!string.IsNullOrEmpty(name) && portNodes.TryGetValue(MakePortKey(entityId, name), out int node)) {
+                return node;
             }
-            int value2;
-            if (port != null && network.GroupIndexByEntity.TryGetValue(entityId, out value2)) {
+            if (port != null && network.GroupIndexByEntity.TryGetValue(entityId, out int groupIndex)) {
                 try {
                     Vector3 position = ToVector(port.Position);
-                    int nearest = FindNearestNode(graph, graph.Groups[value2], position);
+                    int nearest = FindNearestNode(graph, graph.Groups[groupIndex], position);
                     // The 0.01 check stops a connection from snapping to an unrelated port on the
                     // same part.
                     if (nearest >= 0 && (graph.Nodes[nearest].Position - position).Magnitude < 0.01) {
@@ -300,9 +298,7 @@ namespace AlreNex.FlowArrows.Model
             if (!string.IsNullOrWhiteSpace(text)) {
                 return Labels.M() + text.Trim();
             }
-            CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-            string format = Labels.m();
-            return string.Format(invariantCulture, format, port.Position.X, port.Position.Y, port.Position.Z, port.Direction.X, port.Direction.Y, port.Direction.Z);
+            return string.Format(CultureInfo.InvariantCulture, Labels.m(), port.Position.X, port.Position.Y, port.Position.Z, port.Direction.X, port.Direction.Y, port.Direction.Z);
         }
 
         private static bool IsExcludedPart(Part part)
@@ -346,18 +342,17 @@ namespace AlreNex.FlowArrows.Model
         /// Compares after stripping everything but letters and digits and lowercasing, so "Abc-1"
         /// and "ABC 1" both become "abc1". Null or blank is never excluded.
         /// </summary>
-        private static bool IsExcludedType(string g)
+        private static bool IsExcludedType(string type)
         {
-            if (!string.IsNullOrWhiteSpace(g)) {
-                StringBuilder stringBuilder = new StringBuilder(g.Length);
-                string text;
-                for (int i = 0; i < g.Length; i++) {
-                    char c = g[i];
+            if (!string.IsNullOrWhiteSpace(type)) {
+                StringBuilder stringBuilder = new StringBuilder(type.Length);
+                for (int i = 0; i < type.Length; i++) {
+                    char c = type[i];
                     if (char.IsLetterOrDigit(c)) {
                         stringBuilder.Append(char.ToLowerInvariant(c));
                     }
                 }
-                text = stringBuilder.ToString();
+                string text = stringBuilder.ToString();
                 return text == Labels.p() || text == Labels.Q() || text == Labels.q();
             }
             return false;
@@ -400,9 +395,9 @@ namespace AlreNex.FlowArrows.Model
                 try {
                     ConnectionCollection connections = connectionManager.GetConnections(arrowId);
                     if (connections != null) {
-                        foreach (Connection item in connections) {
-                            ObjectId part = item.ObjectId1 == arrowId ? item.ObjectId2 : item.ObjectId1;
-                            if (network.GroupIndexByEntity.TryGetValue(part, out int value) && network.Graph.Groups[value].Members.Count > 0) {
+                        foreach (Connection connection in connections) {
+                            ObjectId partId = connection.ObjectId1 == arrowId ? connection.ObjectId2 : connection.ObjectId1;
+                            if (network.GroupIndexByEntity.TryGetValue(partId, out int value) && network.Graph.Groups[value].Members.Count > 0) {
                                 return value;
                             }
                         }
@@ -413,14 +408,14 @@ namespace AlreNex.FlowArrows.Model
             }
             int result = -1;
             double best = double.MaxValue;
-            foreach (PipeSegment current in network.Segments) {
-                double distance = DistanceToSegment(point, current.StartPoint, current.EndPoint);
+            foreach (PipeSegment segment in network.Segments) {
+                double distance = DistanceToSegment(point, segment.StartPoint, segment.EndPoint);
                 // The reach is six radii, but never less than 25. For example, a radius of 5 gives
                 // 30 and a radius of 2 gives 25.
-                double limit = Math.Max(current.Radius * 6, 25);
+                double limit = Math.Max(segment.Radius * 6, 25);
                 if (distance <= limit && distance < best) {
                     best = distance;
-                    result = current.GroupIndex;
+                    result = segment.GroupIndex;
                 }
             }
             if (result >= 0) {
@@ -428,17 +423,17 @@ namespace AlreNex.FlowArrows.Model
             }
             // The last fallback measures only to the segment between each enabled group's first
             // two nodes, accepting up to 1.5 times that span, with the span at least 20.
-            foreach (FlowGroup item2 in network.Graph.Groups) {
-                if (item2.Enabled && item2.Members.Count >= 2) {
-                    Vector3 first = network.Graph.Nodes[item2.Members[0]].Position;
-                    Vector3 second = network.Graph.Nodes[item2.Members[1]].Position;
+            foreach (FlowGroup group in network.Graph.Groups) {
+                if (group.Enabled && group.Members.Count >= 2) {
+                    Vector3 first = network.Graph.Nodes[group.Members[0]].Position;
+                    Vector3 second = network.Graph.Nodes[group.Members[1]].Position;
                     double span = Math.Max((second - first).Magnitude, 20);
                     double distance = DistanceToSegment(point, new Point3d(first.X, first.Y, first.Z), new Point3d(second.X, second.Y, second.Z));
                     // Best is carried over from the pipe pass, which returned if it matched, so
                     // here it starts from MaxValue.
                     if (distance <= span * 1.5 && distance < best) {
                         best = distance;
-                        result = item2.Index;
+                        result = group.Index;
                     }
                 }
             }
@@ -451,19 +446,19 @@ namespace AlreNex.FlowArrows.Model
         /// </summary>
         private static double DistanceToSegment(Point3d point, Point3d start, Point3d end)
         {
-            Vector3d vector3d = end - start;
-            double num = vector3d.DotProduct(vector3d);
-            if (num < 1e-12) {
+            Vector3d span = end - start;
+            double lengthSquared = span.DotProduct(span);
+            if (lengthSquared < 1e-12) {
                 return point.DistanceTo(start);
             }
-            double num2 = (point - start).DotProduct(vector3d) / num;
-            if (num2 < 0) {
-                num2 = 0;
+            double t = (point - start).DotProduct(span) / lengthSquared;
+            if (t < 0) {
+                t = 0;
             }
-            else if (num2 > 1) {
-                num2 = 1;
+            else if (t > 1) {
+                t = 1;
             }
-            return point.DistanceTo(start + vector3d * num2);
+            return point.DistanceTo(start + span * t);
         }
     }
 }
