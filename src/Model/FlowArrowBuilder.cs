@@ -132,27 +132,26 @@ public static class FlowArrowBuilder
         };
         Autodesk.AutoCAD.DatabaseServices.ObjectId blockId = blockTable.Add(block);
         transaction.AddNewlyCreatedDBObject(block, true);
-        double baseSize = 100.0;
         // The length scales with the settings but the radii do not. For example, ScaleFactor 1.0
         // gives a length of 500 around a 100-unit radius.
-        double length = baseSize * 5.0 * settings.ScaleFactor;
+        double length = BaseSize * 5.0 * settings.ScaleFactor;
         // The band shell runs from 100.5 to 105. Caps reach 106.6, arrows 107.4 and text 108.
-        double bandInnerRadius = baseSize * 1.005;
-        double bandOuterRadius = baseSize * 1.05;
-        double capRadius = baseSize * 1.066;
-        double arrowOuterRadius = baseSize * 1.074;
-        double textOuterRadius = baseSize * 1.08;
-        double arrowInnerRadius = baseSize * 1.035;
+        double bandInnerRadius = BaseSize * 1.005;
+        double bandOuterRadius = BaseSize * 1.05;
+        double capRadius = BaseSize * 1.066;
+        double arrowOuterRadius = BaseSize * 1.074;
+        double textOuterRadius = BaseSize * 1.08;
+        double arrowInnerRadius = BaseSize * 1.035;
         // CreateArrows may return null. The band is always added.
         Autodesk.AutoCAD.DatabaseServices.Solid3d band = CreateBand(bandOuterRadius, bandInnerRadius, length);
-        Autodesk.AutoCAD.DatabaseServices.Solid3d arrows = CreateArrows(baseSize, length, arrowInnerRadius, capRadius, arrowOuterRadius, settings);
+        Autodesk.AutoCAD.DatabaseServices.Solid3d arrows = CreateArrows(BaseSize, length, arrowInnerRadius, capRadius, arrowOuterRadius, settings);
         if (settings.AutoSpacing)
         {
             try
             {
                 // The text's inner radius sits 0.5 inside the band surface so the union fuses into
                 // one solid rather than two touching bodies.
-                Autodesk.AutoCAD.DatabaseServices.Solid3d text = CreateFlowText(baseSize, length, bandOuterRadius - 0.5, textOuterRadius, settings);
+                Autodesk.AutoCAD.DatabaseServices.Solid3d text = CreateFlowText(BaseSize, length, bandOuterRadius - 0.5, textOuterRadius, settings);
                 if (text is not null)
                 {
                     // Uniting the text into the band makes the lettering take the band colour.
@@ -205,7 +204,7 @@ public static class FlowArrowBuilder
         // The block is modelled around a 100-unit radius, so the scale is size / 100. For example,
         // size 50 gives a scale of 0.5. The floor of 0.0001 keeps a zero or negative size from
         // producing a zero or negative scale.
-        double scale = System.Math.Max(size / 100.0, 0.0001);
+        double scale = System.Math.Max(size / BaseSize, 0.0001);
         blockReference.ScaleFactors = new Autodesk.AutoCAD.Geometry.Scale3d(scale);
         return blockReference;
     }
