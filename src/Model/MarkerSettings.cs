@@ -50,8 +50,8 @@ namespace AlreNex.FlowArrows.Model
                 s.Spacing = ReadDouble(kv, Labels.b(), s.Spacing);
                 // A blank layer name is ignored here, and Normalize also restores the default for
                 // it.
-                if (kv.TryGetValue(Labels.C(), out string? dm) && !string.IsNullOrWhiteSpace(dm))
-                    s.LayerName = dm.Trim();
+                if (kv.TryGetValue(Labels.C(), out string? layerName) && !string.IsNullOrWhiteSpace(layerName))
+                    s.LayerName = layerName.Trim();
                 ReadColor(kv, Labels.c(), ref s.BandRed, ref s.BandGreen, ref s.BandBlue);
                 ReadColor(kv, Labels.D(), ref s.ArrowRed, ref s.ArrowGreen, ref s.ArrowBlue);
                 s.ShowLabels = ReadBool(kv, Labels.d(), s.ShowLabels);
